@@ -113,7 +113,9 @@ public sealed class DoorSwitchController : MonoBehaviour, Hoverable, Interactabl
         }
 
         System.Collections.Generic.List<ZDOID> links = SwitchData.ReadLinks(zdo);
-        if (links.Count == 0)
+        // ReadLinks drops links whose target is not loaded, so "no links" is judged on the stored
+        // entries; otherwise unloaded targets would never reach the last-state fallback below.
+        if (SwitchData.LinkCount(zdo) == 0)
         {
             targetActive = false;
             return;
