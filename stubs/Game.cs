@@ -192,13 +192,15 @@ public class ZNetScene
     {
         List<ZDO> saved = ZDOMan.instance.All.ToList();
         foreach (ZNetView view in m_instances.Values.ToList()) UnityEngine.Object.DestroyImmediate(view.gameObject);
+        // As in the game, every ZDO is loaded before any object is created.
         var manager = new ZDOMan();
+        Dictionary<ZDO, ZDO> loadedZdos = saved.ToDictionary(zdo => zdo, manager.Load);
         var loaded = new Dictionary<ZDO, GameObject>();
         foreach (ZDO zdo in saved)
         {
             GameObject prefab = GetPrefab(zdo.GetPrefab());
             if (prefab == null) continue;
-            ZNetView.m_initZDO = manager.Load(zdo);
+            ZNetView.m_initZDO = loadedZdos[zdo];
             loaded[zdo] = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
         }
         return loaded;

@@ -15,8 +15,14 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
+        private string objectName;
         internal bool destroyed;
+
+        public virtual string name
+        {
+            get => objectName;
+            set => objectName = value;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
@@ -181,6 +187,13 @@ namespace UnityEngine
         private bool awake;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        // A component's name is its object's name.
+        public override string name
+        {
+            get => gameObject.name;
+            set => gameObject.name = value;
+        }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
