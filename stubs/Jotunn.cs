@@ -108,17 +108,12 @@ namespace Jotunn.Entities
 
     public class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> translations = new();
-
-        // Texts in the game's selected language reach its Localization at once.
+        // Texts in the game's selected language reach its Localization at once; the stand-in game
+        // never switches language, so others are not kept.
         public void AddTranslation(ref string language, Dictionary<string, string> words)
         {
-            if (!translations.TryGetValue(language, out Dictionary<string, string> known)) translations[language] = known = new();
-            foreach (KeyValuePair<string, string> word in words)
-            {
-                known[word.Key] = word.Value;
-                if (language == Localization.instance.GetSelectedLanguage()) Localization.instance.AddWord(word.Key, word.Value);
-            }
+            if (language != Localization.instance.GetSelectedLanguage()) return;
+            foreach (KeyValuePair<string, string> word in words) Localization.instance.AddWord(word.Key, word.Value);
         }
     }
 
@@ -129,10 +124,7 @@ namespace Jotunn.Entities
         private readonly CoroutineHandler onServer;
         private readonly CoroutineHandler onClient;
 
-        internal CustomRPC(string name, CoroutineHandler onServer, CoroutineHandler onClient) =>
-            (Name, this.onServer, this.onClient) = (name, onServer, onClient);
-
-        public string Name { get; }
+        internal CustomRPC(CoroutineHandler onServer, CoroutineHandler onClient) => (this.onServer, this.onClient) = (onServer, onClient);
 
         public void SendPackage(long target, ZPackage package) => Deliver(ZNet.GetUID(), target, package);
 
@@ -208,7 +200,7 @@ namespace Jotunn.Managers
         public static NetworkManager Instance { get; } = new();
 
         public CustomRPC AddRPC(string name, CustomRPC.CoroutineHandler serverReceive, CustomRPC.CoroutineHandler clientReceive) =>
-            rpcs[name] = new CustomRPC(name, serverReceive, clientReceive);
+            rpcs[name] = new CustomRPC(serverReceive, clientReceive);
 
         public CustomRPC GetRPC(string name) => rpcs.TryGetValue(name, out CustomRPC rpc) ? rpc : null;
     }
