@@ -61,7 +61,6 @@ public class ZDO
     public int GetPrefab() => prefab;
     public Vector3 GetPosition() => position;
     public void SetOwner(long uid) => owner = uid;
-    public long GetOwner() => owner;
 
     public void Set(string name, string value) => values[name.GetStableHashCode()] = value;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
