@@ -69,11 +69,7 @@ public sealed class Host : IDisposable
             case "hover": WithObject(words[1], go => output.WriteLine(go.GetComponent<Hoverable>()?.GetHoverText() ?? "Nothing to show")); break;
             case "state": WithObject(words[1], State); break;
             case "wait": Frames((int)Math.Round(Number(words[1]) / FrameSeconds)); break;
-            case "escape":
-                ZInput.Press(KeyCode.Escape);
-                Frames(1);
-                ZInput.ReleasePressed();
-                break;
+            case "escape": Escape(); break;
             case "ward":
                 var ward = new GameObject("guard_stone");
                 ward.transform.position = Vector(words, 1);
@@ -190,6 +186,14 @@ public sealed class Host : IDisposable
         else act(go);
     }
 
+    // One frame with Escape pressed.
+    private static void Escape()
+    {
+        ZInput.Press(KeyCode.Escape);
+        Frames(1);
+        ZInput.ReleasePressed();
+    }
+
     private static void Frames(int count)
     {
         for (int i = 0; i < count; i++) Time.RunFrame(FrameSeconds);
@@ -209,9 +213,7 @@ public sealed class Host : IDisposable
     // Ends any link mode, then removes every object, the plug-ins with them.
     public void Dispose()
     {
-        ZInput.Press(KeyCode.Escape);
-        Frames(1);
-        ZInput.ReleasePressed();
+        Escape();
         foreach (Transform root in Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.parent == null))
         {
             Object.DestroyImmediate(root.gameObject);

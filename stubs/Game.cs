@@ -86,7 +86,7 @@ public class ZDOMan
     public ZDOMan() => instance = this;
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    internal IEnumerable<ZDO> All => m_objectsByID.Values.ToList();
+    internal List<ZDO> All => m_objectsByID.Values.ToList();
 
     public ZDO CreateNewZDO(Vector3 position, int prefab) => Add(new ZDO(NextId(), prefab, position));
     internal ZDO Load(ZDO saved) => Add(saved.Copy(NextId()));
@@ -189,7 +189,7 @@ public class ZNetScene
     // manager, and each object is created again from its prefab. Returns each old ZDO's new object.
     public Dictionary<ZDO, GameObject> Reload()
     {
-        List<ZDO> saved = ZDOMan.instance.All.ToList();
+        List<ZDO> saved = ZDOMan.instance.All;
         foreach (ZNetView view in m_instances.Values.ToList()) UnityEngine.Object.DestroyImmediate(view.gameObject);
         // As in the game, every ZDO is loaded before any object is created.
         var manager = new ZDOMan();

@@ -280,7 +280,7 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 world = position;
+            Vector3 world = worldPositionStays ? position : default;
             parent?.children.Remove(this);
             parent = newParent;
             newParent?.children.Add(this);
