@@ -249,8 +249,8 @@ internal static class SwitchIconFactory
             return;
         }
 
-        // Row-major indexing with y growing upward, matching the bottom-up row order that
-        // SetPixels32 expects, so y 0 is the bottom row of the icon.
-        pixels[y * Size + x] = color;
+        // The shapes are laid out with y growing downward, while SetPixels32 reads rows from the
+        // bottom up, so the row is flipped and y 0 is the top row of the icon.
+        pixels[(Size - 1 - y) * Size + x] = color;
     }
 }

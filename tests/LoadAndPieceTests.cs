@@ -99,13 +99,15 @@ public class LoadAndPieceTests
     }
 
     [Fact]
-    public void The_bookshelf_icon_shows_its_pulled_book_over_transparent_corners()
+    public void The_bookshelf_icon_stands_upright_with_its_pulled_book_over_transparent_corners()
     {
         using var h = new TestHost();
         Color32[] pixels = ZNetScene.instance.GetPrefab("doorswitch_bookshelf").GetComponent<Piece>().m_icon.texture.GetPixels32();
         Assert.Equal(0, pixels[0].a);
         Assert.Equal(0, pixels[64 * 64 - 1].a);
-        Color32 book = pixels[36 * 64 + 34];
+        // SetPixels32 rows run from the bottom up, so the light top board lies in row 58.
+        Color32 top = pixels[58 * 64 + 30], book = pixels[27 * 64 + 34];
+        Assert.Equal((169, 96, 35), (top.r, top.g, top.b));
         Assert.Equal((246, 133, 55, 255), (book.r, book.g, book.b, book.a));
     }
 
