@@ -7,7 +7,7 @@ using Jotunn.Utils;
 
 namespace DoorSwitch;
 
-[BepInPlugin("com.zenmefen.latchlink", "LatchLink", "0.9.0")]
+[BepInPlugin(ModGuid, ModName, ModVersion)]
 [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 public sealed class DoorSwitchPlugin : BaseUnityPlugin
@@ -41,7 +41,7 @@ public sealed class DoorSwitchPlugin : BaseUnityPlugin
 
         harmony = new Harmony(ModGuid);
         harmony.PatchAll();
-        Logger.LogInfo("LatchLink 0.9.0 loaded");
+        Logger.LogInfo($"{ModName} {ModVersion} loaded");
     }
 
     private void Update()
