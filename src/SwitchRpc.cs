@@ -178,12 +178,12 @@ internal static class SwitchRpc
         {
             desiredOpen = resolvedTargets.Count > 0
                 ? resolvedTargets.Any(target => target.GetInt(ZDOVars.s_state) == 0)
-                : !switchZdo.GetBool("doorswitch_last_state");
+                : !switchZdo.GetBool(SwitchData.LastStateKey);
         }
 
         SendOperation(sender, switchId, desiredOpen, links);
-        switchZdo.Set("doorswitch_last_state", desiredOpen);
-        switchZdo.Set("doorswitch_activation", switchZdo.GetInt("doorswitch_activation") + 1);
+        switchZdo.Set(SwitchData.LastStateKey, desiredOpen);
+        switchZdo.Set(SwitchData.ActivationKey, switchZdo.GetInt(SwitchData.ActivationKey) + 1);
     }
 
     private static void OnToggleLink(long sender, ZDOID switchId, ZDOID targetId)
@@ -267,7 +267,7 @@ internal static class SwitchRpc
         if (!TryGetServerSwitch(sender, switchId, out ZDO switchZdo)) return;
 
         SwitchMode mode = (SwitchMode)(((int)SwitchData.ReadMode(switchZdo) + 1) % 3);
-        switchZdo.Set("doorswitch_mode", (int)mode);
+        switchZdo.Set(SwitchData.ModeKey, (int)mode);
         Reply(sender, "Switch mode: " + SwitchData.GetModeName(mode));
     }
 
