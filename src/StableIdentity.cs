@@ -24,8 +24,7 @@ internal static class StableIdentity
             // The server claims ownership before writing so the identity is not overwritten by
             // another owner.
             SwitchData.Claim(zdo);
-            Guid guid = Guid.NewGuid();
-            value = guid.ToString("N");
+            value = Guid.NewGuid().ToString("N");
             zdo.Set(Key, value);
         }
         // A new identity forces the next Resolve to rebuild the index so it is found at once.

@@ -99,7 +99,7 @@ internal static class SwitchPieceFactory
             case SwitchVisualStyle.IronButton:
                 stone = CreateMaterial(sourceMaterial, new Color(0.48f, 0.52f, 0.56f), 0.75f, Color.black);
                 var button = CreateMaterial(sourceMaterial, new Color(0.95f, 0.07f, 0.025f), 0.35f, new Color(1.4f, 0.06f, 0.015f));
-                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, new Vector3(0f, 0f, 0f), new Vector3(0.38f, 0.42f, 0.09f), Vector3.zero, stone);
+                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, Vector3.zero, new Vector3(0.38f, 0.42f, 0.09f), Vector3.zero, stone);
                 controller.Actuator = CreatePrimitive(PrimitiveType.Cylinder, "Actuator", visual.transform, new Vector3(0f, 0f, 0.1f), new Vector3(0.12f, 0.055f, 0.12f), new Vector3(90f, 0f, 0f), button).transform;
                 // The button keeps its built pose as the released state and only moves along Z.
                 // Its rotation is the same in both states.
