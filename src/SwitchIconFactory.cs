@@ -86,7 +86,7 @@ internal static class SwitchIconFactory
         Color32 baseHighlight = new(153, 165, 171, 255);
         Color32 button = new(191, 35, 25, 255);
         Color32 buttonHighlight = new(239, 61, 37, 255);
-        Color32 buttonShadow = new(255, 146, 100, 255);
+        Color32 buttonGlint = new(255, 146, 100, 255);
         Color32 rivet = new(206, 213, 215, 255);
 
         DrawPlate(pixels, outline, baseFace, baseHighlight);
@@ -94,7 +94,7 @@ internal static class SwitchIconFactory
         FillCircle(pixels, 32, 31, 15, new Color32(35, 20, 18, 255));
         FillCircle(pixels, 32, 31, 12, button);
         FillCircle(pixels, 30, 34, 7, buttonHighlight);
-        FillCircle(pixels, 28, 37, 3, buttonShadow);
+        FillCircle(pixels, 28, 37, 3, buttonGlint);
         DrawRivets(pixels, rivet);
     }
 

@@ -89,7 +89,7 @@ internal static class SwitchPieceFactory
         visual.layer = prefab.layer;
         // This is the default plate colour, used by the wood lever. The iron and rune styles
         // replace it.
-        var stone = CreateMaterial(sourceMaterial, new Color(0.58f, 0.32f, 0.12f), 0f, Color.black);
+        var plate = CreateMaterial(sourceMaterial, new Color(0.58f, 0.32f, 0.12f), 0f, Color.black);
 
         switch (style)
         {
@@ -97,9 +97,9 @@ internal static class SwitchPieceFactory
                 BuildBookshelf(visual.transform, controller, sourceMaterial);
                 break;
             case SwitchVisualStyle.IronButton:
-                stone = CreateMaterial(sourceMaterial, new Color(0.48f, 0.52f, 0.56f), 0.75f, Color.black);
+                plate = CreateMaterial(sourceMaterial, new Color(0.48f, 0.52f, 0.56f), 0.75f, Color.black);
                 var button = CreateMaterial(sourceMaterial, new Color(0.95f, 0.07f, 0.025f), 0.35f, new Color(1.4f, 0.06f, 0.015f));
-                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, Vector3.zero, new Vector3(0.38f, 0.42f, 0.09f), Vector3.zero, stone);
+                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, Vector3.zero, new Vector3(0.38f, 0.42f, 0.09f), Vector3.zero, plate);
                 controller.Actuator = CreatePrimitive(PrimitiveType.Cylinder, "Actuator", visual.transform, new Vector3(0f, 0f, 0.1f), new Vector3(0.12f, 0.055f, 0.12f), new Vector3(90f, 0f, 0f), button).transform;
                 // The button keeps its built pose as the released state and only moves along Z.
                 // Its rotation is the same in both states.
@@ -108,9 +108,9 @@ internal static class SwitchPieceFactory
                 controller.ReleasedRotation = controller.ActiveRotation = controller.Actuator.localEulerAngles;
                 break;
             case SwitchVisualStyle.RuneSwitch:
-                stone = CreateMaterial(sourceMaterial, new Color(0.42f, 0.44f, 0.46f), 0.05f, Color.black);
+                plate = CreateMaterial(sourceMaterial, new Color(0.42f, 0.44f, 0.46f), 0.05f, Color.black);
                 var rune = CreateMaterial(sourceMaterial, new Color(0.02f, 0.82f, 1f), 0.1f, new Color(0.04f, 1.6f, 2.8f));
-                CreatePrimitive(PrimitiveType.Cube, "Stone", visual.transform, Vector3.zero, new Vector3(0.4f, 0.46f, 0.1f), Vector3.zero, stone);
+                CreatePrimitive(PrimitiveType.Cube, "Stone", visual.transform, Vector3.zero, new Vector3(0.4f, 0.46f, 0.1f), Vector3.zero, plate);
                 var actuator = new GameObject("Actuator").transform;
                 actuator.SetParent(visual.transform, false);
                 CreatePrimitive(PrimitiveType.Cube, "RuneVertical", actuator, new Vector3(0f, 0f, 0.064f), new Vector3(0.045f, 0.27f, 0.025f), new Vector3(0f, 0f, 18f), rune);
@@ -125,7 +125,7 @@ internal static class SwitchPieceFactory
                 break;
             default:
                 var lever = CreateMaterial(sourceMaterial, new Color(0.92f, 0.56f, 0.13f), 0.35f, new Color(0.18f, 0.07f, 0.01f));
-                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, Vector3.zero, new Vector3(0.34f, 0.42f, 0.09f), Vector3.zero, stone);
+                CreatePrimitive(PrimitiveType.Cube, "Plate", visual.transform, Vector3.zero, new Vector3(0.34f, 0.42f, 0.09f), Vector3.zero, plate);
                 var pivot = new GameObject("Actuator").transform;
                 pivot.SetParent(visual.transform, false);
                 CreatePrimitive(PrimitiveType.Cylinder, "Pivot", pivot, new Vector3(0f, 0f, 0.075f), new Vector3(0.09f, 0.045f, 0.09f), new Vector3(90f, 0f, 0f), lever);
