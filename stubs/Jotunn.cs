@@ -1,4 +1,4 @@
-// Stand-in for Jotunn (Jotunn, .Configs, .Entities, .Extensions, .Managers, .Utils): translations,
+// Stand-in for Jotunn (Jotunn, .Configs, .Entities, .Managers, .Utils): translations,
 // prefab and piece registration on the game stand-in's scene and hammer, and RPCs that carry a
 // package to the receiving side's handler within this one process.
 using System;
@@ -38,12 +38,6 @@ namespace Jotunn.Utils
         public CompatibilityLevel EnforceModOnClients { get; }
         public VersionStrictness EnforceSameVersion { get; }
     }
-}
-
-namespace Jotunn.Extensions
-{
-    // The plug-in imports this namespace but calls none of its extension methods.
-    internal static class ExtensionsNamespace { }
 }
 
 namespace Jotunn.Configs
