@@ -42,8 +42,8 @@ public class WorldTests
     public void Old_format_links_ask_for_a_relink_and_the_next_link_drops_them()
     {
         using var h = TestHost.WithLever();
-        // As many old links as the cap of 32: the relink is still let through, and it drops them.
-        h.Zdo(1).Set(SwitchData.LinksKey, string.Join(";", Enumerable.Range(1, 32).Select(i => $"{i}:7")));
+        // As many old links as the cap: the relink is still let through, and it drops them.
+        h.Zdo(1).Set(SwitchData.LinksKey, string.Join(";", Enumerable.Range(1, DoorSwitchPlugin.MaximumLinks.Value).Select(i => $"{i}:7")));
         string old = h.Run("hover 1", "use 1");
         Assert.Contains("Old links: relink required after update", old);
         Assert.Contains("Old links need a one-time relink after this update", old);
